@@ -144,8 +144,7 @@ namespace BepInEx.Configuration
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
         public ConfigEntryBase this[string section, string key] =>
-            _entries.FirstOrDefault(e => e.Definition.Equals(new ConfigDefinition(section, key)))
-            ?? throw new KeyNotFoundException($"No setting [{section}] {key}.");
+            Find(new ConfigDefinition(section, key)) ?? throw new KeyNotFoundException($"No setting [{section}] {key}.");
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -153,7 +152,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var definition = new ConfigDefinition(section, key);
-            if (_entries.FirstOrDefault(e => e.Definition.Equals(definition)) is ConfigEntry<T> bound)
+            if (Find(definition) is ConfigEntry<T> bound)
             {
                 return bound;
             }
@@ -175,6 +174,8 @@ namespace BepInEx.Configuration
             _entries.Add(entry);
             return entry;
         }
+
+        private ConfigEntryBase Find(ConfigDefinition definition) => _entries.FirstOrDefault(e => e.Definition.Equals(definition));
 
         public void Reload()
         {

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -91,24 +92,7 @@ namespace UnityEngine
         private float[] _layerCullDistances = new float[32];
 
         /// <summary>The first live, enabled camera (the game's main camera).</summary>
-        public static Camera main
-        {
-            get
-            {
-                foreach (var gameObject in GameObject.All)
-                {
-                    foreach (var component in gameObject.Components)
-                    {
-                        if (component is Camera camera && camera.enabled)
-                        {
-                            return camera;
-                        }
-                    }
-                }
-
-                return null;
-            }
-        }
+        public static Camera main => GameObject.EnabledBehaviours().OfType<Camera>().FirstOrDefault();
 
         public float farClipPlane { get; set; } = 1000f;
 

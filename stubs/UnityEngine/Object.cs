@@ -125,13 +125,26 @@ namespace UnityEngine
 
         private static void Send(string message, Predicate<Behaviour> filter)
         {
+            foreach (var behaviour in EnabledBehaviours())
+            {
+                if (filter(behaviour))
+                {
+                    behaviour.SendMessage(message);
+                }
+            }
+        }
+
+        // The enabled, live behaviours of every game object, in creation order; a snapshot, so a
+        // message may create or destroy objects.
+        internal static IEnumerable<Behaviour> EnabledBehaviours()
+        {
             foreach (var gameObject in All.ToArray())
             {
                 foreach (var component in gameObject.Components.ToArray())
                 {
-                    if (component is Behaviour behaviour && behaviour.enabled && filter(behaviour) && component != null)
+                    if (component is Behaviour behaviour && behaviour.enabled && component != null)
                     {
-                        component.SendMessage(message);
+                        yield return behaviour;
                     }
                 }
             }
