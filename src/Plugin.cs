@@ -17,8 +17,8 @@ namespace REPOPerformance
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Set at the start of Awake, before any feature runs, and read by Start for every feature
-        /// call.
+        /// Set at the start of Awake, before any feature runs, and read by StartFeature for every
+        /// feature call.
         /// </summary>
         internal static ManualLogSource Log;
         internal static PerformanceConfig PerfConfig;
@@ -40,19 +40,19 @@ namespace REPOPerformance
                 return;
             }
 
-            // Has to match the number of Start calls below. It only feeds the warning text, for
-            // example "2 of 7".
+            // Has to match the number of StartFeature calls below. It only feeds the warning text,
+            // for example "2 of 7".
             const int Features = 7;
             var failed = 0;
             // Log filtering goes first, so its listener is already in place when the later
             // features write their startup lines.
-            failed += Start("log filtering", LogSuppressor.Apply);
-            failed += Start("maximum delta time", FrameRateTuner.Apply);
-            failed += Start("GC", GCTuner.Apply);
-            failed += Start("texture streaming", TextureStreamingTuner.Apply);
-            failed += Start("adaptive physics", AdaptivePhysics.Apply);
-            failed += Start("cull distance", CullDistanceBoost.Apply);
-            failed += Start("FPS overlay", FPSCounter.Apply);
+            failed += StartFeature("log filtering", LogSuppressor.Apply);
+            failed += StartFeature("maximum delta time", FrameRateTuner.Apply);
+            failed += StartFeature("GC", GCTuner.Apply);
+            failed += StartFeature("texture streaming", TextureStreamingTuner.Apply);
+            failed += StartFeature("adaptive physics", AdaptivePhysics.Apply);
+            failed += StartFeature("cull distance", CullDistanceBoost.Apply);
+            failed += StartFeature("FPS overlay", FPSCounter.Apply);
 
             if (failed == 0)
             {
@@ -66,7 +66,7 @@ namespace REPOPerformance
 
         // A feature that cannot start is skipped on its own and the rest of the
         // plugin keeps running - one broken tweak must not take down the others.
-        private static int Start(string feature, Action<PerformanceConfig, ManualLogSource> apply)
+        private static int StartFeature(string feature, Action<PerformanceConfig, ManualLogSource> apply)
         {
             // Returns 0 or 1 so that Awake can add up the failures.
             try
