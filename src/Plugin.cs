@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace REPOPerformance
 {
-    [BepInPlugin("com.lordato.repoperformance", "REPOPerformance", "0.1.4")]
+    [BepInPlugin("com.lordato.repoperformance", PluginInfo.Name, PluginInfo.Version)]
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
@@ -28,7 +28,7 @@ namespace REPOPerformance
             // Assigned first so the config constructor and every feature log through the plugin's
             // own source.
             Log = Logger;
-            Log.LogInfo($"REPOPerformance 0.1.4 loading (Unity {UnityEngine.Application.unityVersion}).");
+            Log.LogInfo($"REPOPerformance {PluginInfo.Version} loading (Unity {UnityEngine.Application.unityVersion}).");
 
             try
             {
