@@ -28,7 +28,7 @@ namespace REPOPerformance
             // Assigned first so the config constructor and every feature log through the plugin's
             // own source.
             Log = Logger;
-            Log.LogInfo($"REPOPerformance {PluginInfo.Version} loading (Unity {UnityEngine.Application.unityVersion}).");
+            Log.LogInfo($"REPOPerformance {PluginInfo.Version} loading (Unity {Application.unityVersion}).");
 
             try
             {

@@ -11,7 +11,6 @@ using BepInEx.Logging;
 using REPOPerformance.Config;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Texture = UnityEngine.Texture;
 
 namespace REPOPerformance.Features
 {
