@@ -262,7 +262,7 @@ namespace REPOPerformance.Features
 
                 // Example: qualifying layers "Props" and "Decor" give "Props, Decor". No
                 // qualifying layer gives an empty string.
-                _affectedNames = string.Join(", ", names.ToArray());
+                _affectedNames = string.Join(", ", names);
 
                 if (names.Count == 0)
                 {
